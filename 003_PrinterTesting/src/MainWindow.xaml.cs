@@ -60,9 +60,9 @@ namespace PrinterTesting
                 MelroFen.Localization.ThemeManager.Theme = MelroFen.Localization.ThemeManager.SupportedThemes[1];
             }
 
-            LoadConfig();
             cbxComBaudrate.ItemsSource = BaudrateTable;
             cbxComParity.ItemsSource = ParityTable;
+            LoadConfig();
             // Fill the port lists before the threads start, because the first search below sends
             // at once and needs udpThread to exist.
             cbxLPTPort.ItemsSource = com.tornerio.ParallelPort.EnumrateParallelPort();
