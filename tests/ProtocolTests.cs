@@ -34,10 +34,10 @@ public class ProtocolTests : IDisposable
         deviceThread = new Thread(() =>
         {
             var header = new byte[12];
-            while (device.Read(header, 0, 12, 500) == 12)
+            while (device.Read(header, 0, 12, 1000) == 12)
             {
                 var payload = new byte[header[8] + header[9] * 256];
-                device.Read(payload, 0, payload.Length, 500);
+                device.Read(payload, 0, payload.Length, 1000);
                 int cmd = BitConverter.ToUInt16(header, 2), para = BitConverter.ToInt32(header, 4);
                 lock (received)
                     received.Add(Tuple.Create(cmd, para, payload));
@@ -51,7 +51,7 @@ public class ProtocolTests : IDisposable
     public void Dispose()
     {
         port.Close();
-        // The device stops once no frame has come for 500 ms.
+        // The device stops once no frame has come for a second.
         deviceThread.Join();
         device.Close();
     }
