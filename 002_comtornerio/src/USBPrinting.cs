@@ -14,14 +14,16 @@ namespace com.tornerio
         // kernel32.dll
         [DllImport("kernel32.dll ")]
         private static extern int CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, int lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, int hTemplateFile);
-        [DllImport("kernel32.dll ")]
+        [DllImport("kernel32.dll ", SetLastError = true)]
         private static extern bool WriteFile(int hFile, Byte[] lpBuffer, int nNumberOfBytesToWrite, out int lpNumberOfBytesWritten, out OVERLAPPED lpOverlapped);
         [DllImport("kernel32.dll ")]
         private static extern bool CloseHandle(int hObject);
         [DllImport("kernel32.dll ")]
         private static extern uint GetLastError();
-        [DllImport("kernel32.dll ")]
+        [DllImport("kernel32.dll ", SetLastError = true)]
         private static extern bool GetOverlappedResult(int hFile, out OVERLAPPED lpOverlapped, out int lpNumberOfBytesWritten, bool bWait);
+        [DllImport("kernel32.dll ")]
+        private static extern bool CancelIo(int hFile);
 
         // libusb.dll
         [DllImport("libusb.dll ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
@@ -42,11 +44,11 @@ namespace com.tornerio
         [StructLayout(LayoutKind.Sequential)]
         private struct OVERLAPPED
         {
-            private uint Internal;
-            private uint InternalHigh;
+            private UIntPtr Internal;
+            private UIntPtr InternalHigh;
             private uint Offset;
             private uint OffsetHigh;
-            private uint hEvent;
+            private IntPtr hEvent;
         } ;
 
         /// <summary>
@@ -124,6 +126,9 @@ namespace com.tornerio
                     break;
                 byte[] buf = new byte[32 < count ? 32 : count];
                 Array.Copy(buffer, offset, buf, 0, buf.Length);
+                // Pinned while a pending write may still read it.
+                GCHandle pinned = GCHandle.Alloc(buf, GCHandleType.Pinned);
+                try
                 {
                     int iWritten = 0;
                     OVERLAPPED oLapped = new OVERLAPPED();
@@ -132,18 +137,22 @@ namespace com.tornerio
                     if (
                         (!WriteFile(iHandle, buf, buf.Length, out iWritten, out oLapped))
                         &&
-                        (GetLastError() == ERROR_IO_PENDING)
+                        ((uint)Marshal.GetLastWin32Error() == ERROR_IO_PENDING)
                         )
                     {
                         // Polls without blocking. The 1000 ms limit counts from the start of the
-                        // whole call, and reaching it returns the bytes done so far.
+                        // whole call; reaching it cancels the write, waits until the kernel is done
+                        // with oLapped and buf, and returns the bytes done so far.
                         while (!GetOverlappedResult(iHandle, out oLapped, out iWritten, false))
                         {
                             if (DateTime.Now.Subtract(dtbegin).TotalMilliseconds > 1000)
-                                return nWritten;
+                            {
+                                CancelIo(iHandle);
+                                return GetOverlappedResult(iHandle, out oLapped, out iWritten, true) ? nWritten + iWritten : nWritten;
+                            }
                             // ERROR_IO_INCOMPLETE means the write is still running; any other
                             // error ends the call.
-                            if (GetLastError() == ERROR_IO_INCOMPLETE)
+                            if (Marshal.GetLastWin32Error() == ERROR_IO_INCOMPLETE)
                             {
                                 System.Threading.Thread.Sleep(1);
                             }
@@ -156,6 +165,10 @@ namespace com.tornerio
                     offset += iWritten;
                     count -= iWritten;
                     nWritten += iWritten;
+                }
+                finally
+                {
+                    pinned.Free();
                 }
             }
             return nWritten;
