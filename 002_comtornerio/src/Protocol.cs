@@ -508,8 +508,8 @@ namespace com.tornerio
 
                     recbuflen += copylen;
                 }
-                // para advances by the full channel count even when fewer frames were sent.
-                _para += channel * paraincrement;
+                // para advances by the frames sent, so the next round asks for the channels left out.
+                _para += subtask * paraincrement;
             }
             return bret;
         }
