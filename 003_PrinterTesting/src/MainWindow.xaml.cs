@@ -553,11 +553,12 @@ namespace PrinterTesting
             /// </summary>
             private bool WriteToEthernet(string ipaddress, int ipport, byte[] buffer)
             {
+                System.Net.Sockets.TcpClient tcpClient = null;
                 try
                 {
                     // The constructor resolves the host and connects at once, so a wrong address
                     // or a closed port fails here and returns false.
-                    System.Net.Sockets.TcpClient tcpClient = new System.Net.Sockets.TcpClient(ipaddress, ipport);
+                    tcpClient = new System.Net.Sockets.TcpClient(ipaddress, ipport);
                     System.Net.Sockets.NetworkStream networkStream = tcpClient.GetStream();
 
                     int total = 0;
@@ -590,6 +591,8 @@ namespace PrinterTesting
                 }
                 catch (Exception)
                 {
+                    if (tcpClient != null)
+                        tcpClient.Close();
                 }
 
                 return false;
