@@ -18,8 +18,6 @@ namespace com.tornerio
         private static extern bool WriteFile(int hFile, Byte[] lpBuffer, int nNumberOfBytesToWrite, out int lpNumberOfBytesWritten, out OVERLAPPED lpOverlapped);
         [DllImport("kernel32.dll ")]
         private static extern bool CloseHandle(int hObject);
-        [DllImport("kernel32.dll ")]
-        private static extern uint GetLastError();
         [DllImport("kernel32.dll ", SetLastError = true)]
         private static extern bool GetOverlappedResult(int hFile, out OVERLAPPED lpOverlapped, out int lpNumberOfBytesWritten, bool bWait);
         [DllImport("kernel32.dll ")]
