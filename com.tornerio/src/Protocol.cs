@@ -361,26 +361,22 @@ namespace com.tornerio
             bool bret = false;
             breakout = false;
 
-            int cpupdatelen = buflen;
-            var cpupdatepstr = buf;
-            int _cpupdatepstr;
-            int __cpupdatepstr;
-            var _cpupdatecmd = new int[channel];
-            var _cpupdatepara = new int[channel];
-            var _cpupdatelen = new int[channel];
-            var _cpupdatesendbuf = new byte[channel][];
+            int left;
+            var cmds = new int[channel];
+            var paras = new int[channel];
+            var sendlens = new int[channel];
+            var sendbufs = new byte[channel][];
             for (k = 0; k < channel; k++)
-                _cpupdatesendbuf[k] = new byte[packagesize];
-            var cpupdaterec = new int[channel];
-            var _cpupdaterec = new byte[channel][];
+                sendbufs[k] = new byte[packagesize];
+            var reclens = new int[channel];
+            var recbufs = new byte[channel][];
             for (k = 0; k < channel; k++)
-                _cpupdaterec[k] = new byte[packagesize];
+                recbufs[k] = new byte[packagesize];
 
-            // _cpupdatepstr stays at the total length; __cpupdatepstr counts the bytes not yet
-            // sent.
-            _cpupdatepstr = __cpupdatepstr = cpupdatelen;
+            // left counts the bytes not yet sent.
+            left = buflen;
 
-            while (__cpupdatepstr > 0)
+            while (left > 0)
             {
                 if (breakout)
                 {
@@ -391,40 +387,40 @@ namespace com.tornerio
                 // The unused tail of the last chunk stays 0xFF, and every frame carries the full
                 // packagesize bytes.
                 for (k = 0; k < channel; k++)
-                    DataUtils.BytesArrayFill(_cpupdatesendbuf[k], 0, packagesize, 0xFF);
+                    DataUtils.BytesArrayFill(sendbufs[k], 0, packagesize, 0xFF);
                 int subtask = 0;
                 for (k = 0; k < channel; k++)
                 {
-                    _cpupdatecmd[k] = _cmd;
-                    _cpupdatepara[k] = _para;
-                    _cpupdatepara[k] += k * paraincrement;
-                    _cpupdatelen[k] = packagesize;
+                    cmds[k] = _cmd;
+                    paras[k] = _para;
+                    paras[k] += k * paraincrement;
+                    sendlens[k] = packagesize;
                     // Offset of chunk k is bytes already sent plus k chunks. Example: buflen 1000,
                     // packagesize 256 and channel 2 give offsets 0 and 256, then 512 and 768, and
                     // the last chunk copies 232 bytes.
-                    var t = _cpupdatepstr - __cpupdatepstr + k * packagesize;
-                    if (t <= _cpupdatepstr - 1)
+                    var t = buflen - left + k * packagesize;
+                    if (t <= buflen - 1)
                     {
-                        if (t + packagesize > _cpupdatepstr - 1)
-                            Array.Copy(cpupdatepstr, t, _cpupdatesendbuf[k], 0, _cpupdatepstr - t);
+                        if (t + packagesize > buflen - 1)
+                            Array.Copy(buf, t, sendbufs[k], 0, buflen - t);
                         else
-                            Array.Copy(cpupdatepstr, t, _cpupdatesendbuf[k], 0, packagesize);
+                            Array.Copy(buf, t, sendbufs[k], 0, packagesize);
                         subtask++;
                     }
                 }
                 // Chunks fill channels from 0 upward, so sending the first subtask frames skips
                 // empty ones. Timeout grows with the batch: 3 chunks allow 7000 ms.
-                if (!ProtoPackage(_cpupdatecmd, _cpupdatepara, _cpupdatelen, _cpupdatesendbuf, cpupdaterec, _cpupdaterec, 4000 + 1000 * subtask, subtask))
+                if (!ProtoPackage(cmds, paras, sendlens, sendbufs, reclens, recbufs, 4000 + 1000 * subtask, subtask))
                 {
                     bret = false;
                     break;
                 }
                 bret = true;
                 _para += subtask * paraincrement;
-                if (__cpupdatepstr > subtask * packagesize)
-                    __cpupdatepstr -= subtask * packagesize;
+                if (left > subtask * packagesize)
+                    left -= subtask * packagesize;
                 else
-                    __cpupdatepstr = 0;
+                    left = 0;
             }
 
             return bret;
@@ -441,21 +437,21 @@ namespace com.tornerio
             bool bret = false;
             breakout = false;
 
-            int __cpreceivedlen = 0;
-            int _cpreceivedlen = 256;
+            int sendlen = 0;
+            int recbufsize = 256;
 
             recbuflen = 0;
 
-            var _cpreceivecmd = new int[channel];
-            var _cpreceivepara = new int[channel];
-            var _cpreceivelen = new int[channel];
-            var _cpreceivepstr = new byte[channel][];
+            var cmds = new int[channel];
+            var paras = new int[channel];
+            var sendlens = new int[channel];
+            var sendbufs = new byte[channel][];
             for (i = 0; i < channel; i++)
-                _cpreceivepstr[i] = new byte[__cpreceivedlen];
-            var _cpreceiverec = new int[channel];
-            var __cpreceiverec = new byte[channel][];
+                sendbufs[i] = new byte[sendlen];
+            var reclens = new int[channel];
+            var recbufs = new byte[channel][];
             for (i = 0; i < channel; i++)
-                __cpreceiverec[i] = new byte[_cpreceivedlen];
+                recbufs[i] = new byte[recbufsize];
 
             while (true)
             {
@@ -475,18 +471,18 @@ namespace com.tornerio
 
                 for (i = 0; i < channel; i++)
                 {
-                    _cpreceivecmd[i] = _cmd;
-                    _cpreceivepara[i] = _para;
-                    _cpreceivepara[i] += i * paraincrement;
-                    _cpreceivelen[i] = __cpreceivedlen;
+                    cmds[i] = _cmd;
+                    paras[i] = _para;
+                    paras[i] += i * paraincrement;
+                    sendlens[i] = sendlen;
 
                     // Channel i is used only if its reply would start below maxreclen: recbuflen
                     // 0, maxreclen 300 and channel 4 use channels 0 and 1.
-                    if (recbuflen + _cpreceivedlen * i < maxreclen)
+                    if (recbuflen + recbufsize * i < maxreclen)
                         subtask++;
                 }
 
-                if (!ProtoPackage(_cpreceivecmd, _cpreceivepara, _cpreceivelen, _cpreceivepstr, _cpreceiverec, __cpreceiverec, 1000 + 100 * subtask, subtask))
+                if (!ProtoPackage(cmds, paras, sendlens, sendbufs, reclens, recbufs, 1000 + 100 * subtask, subtask))
                 {
                     bret = false;
                     break;
@@ -495,7 +491,7 @@ namespace com.tornerio
                 for (i = 0; i < subtask; i++)
                 {
                     // An empty reply marks the end of the data and ends the upload as success.
-                    if (_cpreceiverec[i] == 0)
+                    if (reclens[i] == 0)
                     {
                         bret = true;
                         return bret;
@@ -503,8 +499,8 @@ namespace com.tornerio
 
                     // Copies only what still fits in recbuf; once it is full, further data is
                     // dropped.
-                    int copylen = Math.Min(_cpreceiverec[i], Math.Max(0, recbuf.Length - recbuflen));
-                    Array.Copy(__cpreceiverec[i], 0, recbuf, recbuflen, copylen);
+                    int copylen = Math.Min(reclens[i], Math.Max(0, recbuf.Length - recbuflen));
+                    Array.Copy(recbufs[i], 0, recbuf, recbuflen, copylen);
 
                     recbuflen += copylen;
                 }

@@ -43,8 +43,8 @@ namespace com.tornerio
                 KcCmd = KcPara = 0x00;
                 return;
             }
-            byte locchk, datachk;
-            int i, toprc;
+            byte headchk, datachk;
+            int i, framelen;
 
             // A frame longer than MaxSize is dropped and the parser returns to idle.
             if (Count >= MaxSize)
@@ -58,16 +58,16 @@ namespace com.tornerio
             if (Count >= 12)
             {
                 // Full frame length: length bytes 0x10, 0x00 give 28.
-                toprc = (Buffer[8] & 0xFF) + ((Buffer[9] & 0xFF) << 8) + 12;
-                if (Count >= toprc)
+                framelen = (Buffer[8] & 0xFF) + ((Buffer[9] & 0xFF) << 8) + 12;
+                if (Count >= framelen)
                 {
-                    locchk = datachk = 0x00;
+                    headchk = datachk = 0x00;
                     for (i = 0; i < 10; i++)
-                        locchk ^= Buffer[i];
+                        headchk ^= Buffer[i];
                     for (i = 12; i < Count; i++)
                         datachk ^= Buffer[i];
 
-                    if ((locchk == Buffer[10]) && (datachk == Buffer[11]))
+                    if ((headchk == Buffer[10]) && (datachk == Buffer[11]))
                     {
                         KcCmd = (((Buffer[2] & 0xff) | ((Buffer[3] << 8) & 0xff00)));
                         KcPara = (int)(((Buffer[4] & 0xff) | ((Buffer[5] << 8) & 0xff00)
