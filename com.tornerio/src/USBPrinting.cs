@@ -90,15 +90,15 @@ namespace com.tornerio
 
         public Boolean Open(string Name)
         {
-            // The flags argument 0x40000000 equals FILE_FLAG_OVERLAPPED, so writes on this handle
-            // can complete asynchronously and Write waits for them.
+            // With FILE_FLAG_OVERLAPPED, writes on this handle can complete asynchronously and
+            // Write waits for them.
             iHandle = CreateFile(
                 Name,
                 GENERIC_WRITE,
                 FILE_SHARE_WRITE,
                 0,
                 OPEN_EXISTING,
-                GENERIC_WRITE,
+                FILE_FLAG_OVERLAPPED,
                 0
                 );
             if (iHandle == INVALID_HANDLE_VALUE)
