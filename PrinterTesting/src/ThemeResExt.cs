@@ -15,9 +15,7 @@ namespace PrinterTesting
         {
             Type type = win.GetType(); string nodeName = string.Join(".", type.Assembly.GetName().Name, type.Name);
 
-            object obj = ResManager.Instance.GetResource(nodeName,key);
-
-            return obj as object;
+            return ResManager.Instance.GetResource(nodeName,key);
         }
 
         /// <summary>
@@ -25,9 +23,7 @@ namespace PrinterTesting
         /// </summary>
         public static object GetThemeRes(string nodeName, string key)
         {
-            object obj = ResManager.Instance.GetResource(nodeName, key);
-            
-            return obj;
+            return ResManager.Instance.GetResource(nodeName, key);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace com.tornerio
 
                 if (child is T)
                 {
-                    if ((child as T).GetType() == typename)
+                    if (child.GetType() == typename)
                     {
                         childList.Add((T)child);
                     }
