@@ -19,8 +19,7 @@ namespace PrinterTesting
             get
             {
                 Type type = typeof(MainWindow);
-                string nodeName = string.Join(".", type.Assembly.GetName().Name, type.Name);
-                return nodeName;
+                return string.Join(".", type.Assembly.GetName().Name, type.Name);
             }
         }
 
@@ -380,13 +379,13 @@ namespace PrinterTesting
                                             // str2 is bytes 54 to 59 of the reply shown as hex
                                             // joined by dashes, e.g. "00-26-AB-01-02-03". The UI
                                             // does not use it at present.
-                                            int Status = 54;
-                                            message.str2 += string.Format("{0:X2}-", responseBytes[Status++]);
-                                            message.str2 += string.Format("{0:X2}-", responseBytes[Status++]);
-                                            message.str2 += string.Format("{0:X2}-", responseBytes[Status++]);
-                                            message.str2 += string.Format("{0:X2}-", responseBytes[Status++]);
-                                            message.str2 += string.Format("{0:X2}-", responseBytes[Status++]);
-                                            message.str2 += string.Format("{0:X2}", responseBytes[Status++]);
+                                            int index = 54;
+                                            message.str2 += string.Format("{0:X2}-", responseBytes[index++]);
+                                            message.str2 += string.Format("{0:X2}-", responseBytes[index++]);
+                                            message.str2 += string.Format("{0:X2}-", responseBytes[index++]);
+                                            message.str2 += string.Format("{0:X2}-", responseBytes[index++]);
+                                            message.str2 += string.Format("{0:X2}-", responseBytes[index++]);
+                                            message.str2 += string.Format("{0:X2}", responseBytes[index++]);
                                             if (target != null)
                                                 target.SendMessage(message, null);
                                         }
@@ -507,8 +506,6 @@ namespace PrinterTesting
                     // come from the UI.
                     if (comPort.Open(port, baudrate, parity, 8, StopBits.One))
                     {
-                        int total = 0;
-                        int totaltotal = buffer.Length;
                         int offset = 0;
                         int left = buffer.Length;
 
@@ -532,10 +529,9 @@ namespace PrinterTesting
 
                             offset += writed;
                             left -= writed;
-                            total += writed;
                             // Progress as a percentage with one decimal: 1024 of 3000 bytes shows
                             // "34.1 %", with layout set by the current culture.
-                            ShowInfo(string.Format("{0:P1}", 1.0 * total / totaltotal), Brushes.Black);
+                            ShowInfo(string.Format("{0:P1}", 1.0 * offset / buffer.Length), Brushes.Black);
                         }
                         comPort.Close();
                     }
@@ -561,8 +557,6 @@ namespace PrinterTesting
                     tcpClient = new System.Net.Sockets.TcpClient(ipaddress, ipport);
                     System.Net.Sockets.NetworkStream networkStream = tcpClient.GetStream();
 
-                    int total = 0;
-                    int totaltotal = buffer.Length;
                     int offset = 0;
                     int left = buffer.Length;
 
@@ -581,8 +575,7 @@ namespace PrinterTesting
 
                         offset += writed;
                         left -= writed;
-                        total += writed;
-                        ShowInfo(string.Format("{0:P1}", 1.0 * total / totaltotal), Brushes.Black);
+                        ShowInfo(string.Format("{0:P1}", 1.0 * offset / buffer.Length), Brushes.Black);
                     }
 
                     networkStream.Close();
@@ -608,8 +601,6 @@ namespace PrinterTesting
                 com.tornerio.ParallelPort lptPort = new com.tornerio.ParallelPort();
                 if (lptPort.Open(name))
                 {
-                    int total = 0;
-                    int totaltotal = buffer.Length;
                     int offset = 0;
                     int left = buffer.Length;
 
@@ -629,8 +620,7 @@ namespace PrinterTesting
 
                         offset += writed;
                         left -= writed;
-                        total += writed;
-                        ShowInfo(string.Format("{0:P1}", 1.0 * total / totaltotal), Brushes.Black);
+                        ShowInfo(string.Format("{0:P1}", 1.0 * offset / buffer.Length), Brushes.Black);
                     }
                     lptPort.Close();
                 }
@@ -643,8 +633,6 @@ namespace PrinterTesting
                 com.tornerio.USBPrinting usbPort = new com.tornerio.USBPrinting();
                 if (usbPort.Open(name))
                 {
-                    int total = 0;
-                    int totaltotal = buffer.Length;
                     int offset = 0;
                     int left = buffer.Length;
 
@@ -664,8 +652,7 @@ namespace PrinterTesting
 
                         offset += writed;
                         left -= writed;
-                        total += writed;
-                        ShowInfo(string.Format("{0:P1}", 1.0 * total / totaltotal), Brushes.Black);
+                        ShowInfo(string.Format("{0:P1}", 1.0 * offset / buffer.Length), Brushes.Black);
                     }
                     usbPort.Close();
                 }
